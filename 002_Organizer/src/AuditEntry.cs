@@ -16,4 +16,5 @@ public sealed class Settings
     public int BackupHours { get; set; } = 24;
     public int BackupRetention { get; set; } = 10;
     public string LastBackupPath { get; set; } = "";
+    public long LastAutomaticBackup { get; set; }
 }

@@ -12,8 +12,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Renci.SshNet;
 using Renci.SshNet.Common;
-using Organizer.Team.Client;
-using Organizer.Team.Protocol;
+using Organizer.Team;
 
 namespace Organizer;
 public static class Validation
@@ -61,7 +60,7 @@ public static class Validation
         foreach(var s in d.Servers)
         {
             Text(s.Name,100,"Servername",true);Target(s);Text(s.User,100,"Benutzer");Text(s.Project,100,"Sammlung",true);if(s.Protocol is not("SSH" or "RDP" or "HTTPS"))throw new InvalidDataException("Unbekanntes Protokoll.");if(s.KeyId.Length>0&&!keys.Contains(s.KeyId))throw new InvalidDataException("Server-Schlüssel fehlt.");
-            if(s.Vnc is {} vnc){if(vnc.Transport is not("direct" or "ssh"))throw new InvalidDataException("Unbekannter VNC-Transport.");Target(new Server{Host=vnc.Host,Port=vnc.Port});Text(vnc.GatewayId,100,"Gatewaykennung");Text(vnc.CredentialId,100,"VNC-Zugang");}
+            if(s.Vnc is not null)Vnc(s.Vnc);
             Ids(s.Notes.Select(n=>n.Id));Ids(s.Repositories.Select(r=>r.Id));Ids(s.Reminders.Select(r=>r.Id));
             // Every attachment must exist in the workspace store with exactly the recorded byte
             // size.
@@ -79,6 +78,14 @@ public static class Validation
         // Sums as long so many large attachments cannot overflow int.
         if(d.Attachments.Values.Sum(f=>(long)f.Content.Length)>20_000_000)throw new InvalidDataException("Anhänge dürfen zusammen höchstens 20 MB belegen.");
         if(d.Settings.IdleMinutes is < 1 or > 60||d.Settings.BackupHours is < 1 or > 720||d.Settings.BackupRetention is < 1 or > 100)throw new InvalidDataException("Ungültige Sicherheitseinstellungen.");
+    }
+    /// <summary>
+    /// A server without a VNC profile is refused before any connection.
+    /// </summary>
+    public static void Vnc([System.Diagnostics.CodeAnalysis.NotNull] VncProfile? vnc)
+    {
+        if(vnc is null)throw new InvalidOperationException("Zuerst ein VNC-Verbindungsprofil speichern.");
+        if(vnc.Transport is not("direct" or "ssh"))throw new InvalidDataException("Unbekannter VNC-Transport.");Target(new Server{Host=vnc.Host,Port=vnc.Port});Text(vnc.GatewayId,100,"Gatewaykennung");Text(vnc.CredentialId,100,"VNC-Zugang");
     }
     /// <summary>
     /// Distinct is ordinal, so ids differing only in case count as distinct.
