@@ -213,7 +213,7 @@ public sealed class RemoteSessions : IDisposable
             {
                 connection = new VncSession();
                 using var registerConnection = stop.Token.Register(connection.Dispose);
-                if (profile.Transport == "via-ssh")
+                if (profile.Transport == "ssh")
                 {
                     gateway = state.Item1.Servers.Single(s => s.Id == (profile.GatewayId.Length == 0 ? server.Id : profile.GatewayId));
                     var (tunnelClient, key) = Client(state.Item1, gateway);
