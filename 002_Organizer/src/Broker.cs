@@ -65,7 +65,7 @@ public sealed class Broker : IDisposable{
    var dir=Path.Combine(workspace.DirectoryPath,"clients");Directory.CreateDirectory(dir);CryptoStore.Private(dir,true);
    string path=Path.Combine(dir,grantId+".json");
    var record=new GrantRecord(grantId,id,Api.S(a,"label","KI-Client"),scopes,DateTimeOffset.UtcNow.ToUnixTimeSeconds()+minutes*60,clientToken,generation,path);
-   var config=new{pipe=pipeName,token=clientToken,grant=grantId};
+   var config=new{pipe=pipeName,token=clientToken,id=grantId};
    CryptoStore.WriteAtomic(path,Encoding.UTF8.GetBytes(Json.Write(config)),false);
    // The profile file is written outside any lock check, so the generation is rechecked
    // afterwards. If the workspace was locked in between, the file is deleted and no grant is
@@ -167,7 +167,7 @@ public sealed class Broker : IDisposable{
    // bytes without an early exit on the first difference.
    if(!grants.TryGetValue(id,out var g)||!Active(g)||!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(g.Token),Encoding.UTF8.GetBytes(token)))throw new InvalidOperationException("Freigabe ungültig oder abgelaufen.");
    var response=await Mcp(g,doc.RootElement.GetProperty("request"));
-   await writer.WriteLineAsync(Json.Write(new{ok=true,response}));
+   await writer.WriteLineAsync(Json.Write(new{ok=true,result=response}));
   }
   catch(Exception x){try{await using var writer=new StreamWriter(pipe,new UTF8Encoding(false),4096,leaveOpen:true){AutoFlush=true};await writer.WriteLineAsync(Json.Write(new{ok=false,error=x.Message}));}catch(Exception y) when(y is IOException or UnauthorizedAccessException){}}}}
  private async Task<object> Mcp(GrantRecord g,JsonElement r){

@@ -133,7 +133,7 @@ public sealed class CatalogImport
             d.Audit.Add(new AuditEntry(DateTimeOffset.UtcNow.ToUnixTimeSeconds(),"","MCP-Bestandsimport","catalog_apply_import","completed",Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(plan.Display)))));
             // Keeps the newest 20,000 entries; at 20,003 the oldest 3 are dropped.
             if(d.Audit.Count>20_000) d.Audit.RemoveRange(0,d.Audit.Count-20_000);
-            return new{ok=true,result};
+            return new{ok=true,changes=result};
         });
     }
     private static object Merge(WorkspaceData d,CatalogBatch batch)

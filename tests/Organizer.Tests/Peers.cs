@@ -4,8 +4,11 @@ using System.Net.Sockets;
 
 namespace Organizer.Tests;
 
+[CollectionDefinition("peers")]
+public class PeersCollection : ICollectionFixture<Peers>;
+
 /// <summary>
-/// Debian's sshd and TigerVNC's Xvnc on free loopback ports, for as long as a test class runs.
+/// Debian's sshd and TigerVNC's Xvnc on free loopback ports, shared by the tests that need them.
 /// </summary>
 public sealed class Peers : IDisposable
 {

@@ -2,7 +2,8 @@ using System.Text.Json;
 
 namespace Organizer.Tests;
 
-public class RemoteTests(Peers peers) : IClassFixture<Peers>
+[Collection("peers")]
+public class RemoteTests(Peers peers)
 {
     /// <summary>A vault with the local sshd as server, its key authorized and its host key pinned.</summary>
     async Task<(Backend Backend, string Server)> Pinned(string host = "127.0.0.1")
