@@ -41,6 +41,23 @@ public sealed class Backend : IDisposable
     public async Task<string> AddServer(string name, string host = "127.0.0.1", int port = 22, string user = "root")
         => (await Call("save-server", new { server = new { name, host, port, user } })).GetString()!;
 
+    /// <summary>The arguments with the current shared context and revision added, as a data change in a team needs them.</summary>
+    public async Task<JsonElement> Shared(string method, object? args = null)
+    {
+        var context = (await Call("snapshot")).GetProperty("context");
+        return await Call(method, With(args, new { contextId = context.GetProperty("id").GetString(), baseRevision = context.GetProperty("revision").GetInt64() }));
+    }
+
+    public async Task<JsonElement> Context() => (await Call("snapshot")).GetProperty("context");
+
+    /// <summary>One argument object from the properties of both.</summary>
+    public static Dictionary<string, JsonElement> With(object? args, object extra)
+    {
+        var merged = JsonSerializer.SerializeToElement(args ?? new { }, Json.Options).EnumerateObject().ToDictionary(p => p.Name, p => p.Value.Clone());
+        foreach (var p in JsonSerializer.SerializeToElement(extra, Json.Options).EnumerateObject()) merged[p.Name] = p.Value.Clone();
+        return merged;
+    }
+
     public async Task<JsonElement> Server(string id)
         => (await Call("snapshot")).GetProperty("servers").EnumerateArray().Single(s => s.GetProperty("id").GetString() == id);
 

@@ -5,8 +5,6 @@ namespace Organizer.Tests;
 
 public class VaultTests
 {
-    static string[] Ids(JsonElement list) => list.EnumerateArray().Select(x => x.GetProperty("id").GetString()!).ToArray();
-
     [Fact]
     public void ReadmeSessionRunsInTheBackendProcess()
     {
@@ -200,9 +198,7 @@ public class VaultTests
         {
             var preview = await target.Call("preview-import", new { path = source.File("web1.itpkg"), password = "package passphrase" });
             Assert.Equal(["web1"], preview.GetProperty("conflicts").EnumerateArray().Select(x => x.GetString()));
-            var args = JsonSerializer.SerializeToElement(new { id = preview.GetProperty("id").GetString(), mode }, Json.Options).EnumerateObject().ToDictionary(p => p.Name, p => (object)p.Value);
-            foreach (var p in JsonSerializer.SerializeToElement(extra ?? new { }, Json.Options).EnumerateObject()) args[p.Name] = p.Value;
-            return await target.Call("apply-import", args);
+            return await target.Call("apply-import", Backend.With(extra, new { id = preview.GetProperty("id").GetString(), mode }));
         }
         Assert.Equal(1, (await Import("skip")).GetProperty("skipped").GetInt32());
         Assert.Equal(1, (await Import("copy")).GetProperty("added").GetInt32());
