@@ -21,7 +21,9 @@ public sealed class TeamService : IDisposable
     public TeamService()
     {
         var port = Peers.FreePort();
-        process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "TeamService"), ["--urls", $"http://127.0.0.1:{port}", "--bootstrap", Bootstrap]) { RedirectStandardOutput = true, UseShellExecute = false })!;
+        // The service runs from its own build output, beside this one.
+        var executable = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Organizer.Tests"), Path.Combine("stubs", "TeamService")), "TeamService");
+        process = Process.Start(new ProcessStartInfo(executable, ["--urls", $"http://127.0.0.1:{port}", "--bootstrap", Bootstrap]) { RedirectStandardOutput = true, UseShellExecute = false })!;
         _ = process.StandardOutput.ReadToEndAsync();
         relay.Start();
         Address = $"http://127.0.0.1:{((IPEndPoint)relay.LocalEndpoint).Port}/";
