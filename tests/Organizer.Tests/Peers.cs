@@ -95,8 +95,10 @@ public sealed class Peers : IDisposable
 
     public void Dispose()
     {
+        // Xvnc ends on TERM and removes its display lock.
+        Process.Start("kill", ["-TERM", xvnc.Id.ToString()])!.WaitForExit();
         foreach (var process in new[] { sshd, xvnc })
-            if (process is { HasExited: false }) { process.Kill(); process.WaitForExit(); }
+            if (process is { HasExited: false } && !process.WaitForExit(5000)) { process.Kill(); process.WaitForExit(); }
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
