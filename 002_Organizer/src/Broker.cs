@@ -152,10 +152,12 @@ public sealed class Broker : IDisposable{
   // is random per process. Only files named like a 32-character lowercase-hex grant id are
   // deleted.
   if(Directory.Exists(clients))foreach(var file in Directory.GetFiles(clients,"*.json"))if(System.Text.RegularExpressions.Regex.IsMatch(Path.GetFileName(file),"^[a-f0-9]{32}\\.json$")){CryptoStore.SafePath(file);File.Delete(file);}
-  _=Task.Run(async()=>{while(!lifetime.IsCancellationRequested){
+  _=Task.Run(async()=>{NamedPipeServerStream Listen()=>new(pipeName,PipeDirection.InOut,10,PipeTransmissionMode.Byte,PipeOptions.CurrentUserOnly|PipeOptions.Asynchronous);NamedPipeServerStream? next=null;while(!lifetime.IsCancellationRequested){
   // HandlePipe is not awaited, so the next connection can be accepted at once; up to 10 instances
-  // may be open. After an accept failure the 200 ms delay keeps the loop from spinning.
-  var pipe=new NamedPipeServerStream(pipeName,PipeDirection.InOut,10,PipeTransmissionMode.Byte,PipeOptions.CurrentUserOnly|PipeOptions.Asynchronous);try{await pipe.WaitForConnectionAsync(lifetime.Token);_=HandlePipe(pipe);}catch(Exception){await pipe.DisposeAsync();if(!lifetime.IsCancellationRequested)await Task.Delay(200,lifetime.Token);}}});}
+  // may be open. After an accept failure the 200 ms delay keeps the loop from spinning. The next
+  // instance listens before a connected one is handed on: on Unix the listening socket closes
+  // when no instance is left, which drops a client that is just connecting.
+  var pipe=next??Listen();next=null;try{await pipe.WaitForConnectionAsync(lifetime.Token);next=Listen();_=HandlePipe(pipe);}catch(Exception){await pipe.DisposeAsync();if(!lifetime.IsCancellationRequested)await Task.Delay(200,lifetime.Token);}}});}
  private async Task HandlePipe(NamedPipeServerStream pipe){
   await using(pipe){
   try{using var reader=new StreamReader(pipe,Encoding.UTF8,false,4096,leaveOpen:true);await using var writer=new StreamWriter(pipe,new UTF8Encoding(false),4096,leaveOpen:true){AutoFlush=true};using var timeout=CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);timeout.CancelAfter(TimeSpan.FromMinutes(3));

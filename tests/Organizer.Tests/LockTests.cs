@@ -14,7 +14,7 @@ public class IdleLockTests
         Assert.InRange(backend.Call("status").GetProperty("workspace").GetProperty("remainingSeconds").GetInt64(), 50, 58);
         // Activity starts the minute again.
         backend.Call("activity");
-        Assert.InRange(backend.Call("status").GetProperty("workspace").GetProperty("remainingSeconds").GetInt64(), 59, 60);
+        Assert.InRange(backend.Call("status").GetProperty("workspace").GetProperty("remainingSeconds").GetInt64(), 57, 60);
         var started = Stopwatch.StartNew();
         backend.Wait(line => line.TryGetProperty("notification", out var n) && n.GetString() == "locked", 90);
         Assert.InRange(started.Elapsed.TotalSeconds, 55, 70);

@@ -20,7 +20,7 @@ sealed class McpProcess : IDisposable
     public JsonElement Read() => JsonDocument.Parse(process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60)).Result!).RootElement;
     public JsonElement Call(string method, object? parameters = null) { Send(method, parameters); return Read(); }
     public JsonElement Tool(string name, object? arguments = null) => Call("tools/call", new { name, arguments = arguments ?? new { } });
-    public static string Text(JsonElement answer) => answer.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+    public static string Text(JsonElement answer) => answer.TryGetProperty("result", out var result) ? result.GetProperty("content")[0].GetProperty("text").GetString()! : throw new Xunit.Sdk.XunitException(answer.ToString());
     public static string Error(JsonElement answer) => answer.GetProperty("error").GetProperty("message").GetString()!;
 
     public void Dispose() { process.StandardInput.Close(); if (!process.WaitForExit(10000)) process.Kill(); process.Dispose(); }
@@ -103,6 +103,16 @@ public class McpTests(Peers peers)
         Assert.Equal("suggested", imported.GetProperty("evidence").GetString());
         // A preview is used once.
         Assert.Contains("Importvorschau", McpProcess.Error(client.Tool("catalog_apply_import", new { previewId = preview })));
+    }
+
+    [Fact]
+    public void EveryRequestOfABusyClientIsAnswered()
+    {
+        using var backend = new BackendProcess(Path.Combine(Path.GetTempPath(), "organizer-tests", Guid.NewGuid().ToString("N")));
+        backend.Call("unlock", new { password = Backend.Password, create = true });
+        using var client = new McpProcess(backend.Call("grant-catalog", new { label = "busy" }));
+        for (var i = 0; i < 400; i++) client.Send("ping");
+        for (var i = 0; i < 400; i++) Assert.True(client.Read().TryGetProperty("result", out _));
     }
 
     [Fact]
