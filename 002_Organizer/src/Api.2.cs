@@ -548,9 +548,10 @@ public sealed class Api
         foreach(var server in incoming.Servers)
         {
             var source=server.Id;
-            // Matches by id or exact, case-sensitive name.
+            // Matches by id or exact, case-sensitive name. A skipped server stands in for its local
+            // match, so a gateway naming it stays resolved.
             var existing=d.Servers.FirstOrDefault(s=>s.Id==server.Id||s.Name==server.Name);
-            if(existing is not null && mode=="skip")continue;
+            if(existing is not null && mode=="skip"){vncRef[source]=existing.Id;continue;}
             // Only "replace" keeps the existing id; every other imported server gets a fresh id.
             server.Id=existing is null||mode!="replace"?Guid.NewGuid().ToString("N"):existing.Id;
             if(existing is not null &&mode=="replace")
@@ -563,7 +564,7 @@ public sealed class Api
             else
             {
                 var name=server.Name;var n=2;
-                while(d.Servers.Any(s=>s.Name==server.Name))server.Name=name+" ("+n+++")";
+                while(d.Servers.Any(s=>s.Name.Equals(server.Name,StringComparison.OrdinalIgnoreCase)))server.Name=name+" ("+n+++")";
             }
             if(keyMap.TryGetValue(server.KeyId,out var mappedServerKey))server.KeyId=mappedServerKey;
             foreach(var repository in server.Repositories) if(keyMap.TryGetValue(repository.KeyId,out var mappedKey))repository.KeyId=mappedKey;
@@ -619,9 +620,9 @@ public sealed class Api
             foreach(var server in hosts)
             {
                 Validation.Target(server,false);
-                // Skips hosts whose name matches, or whose host, port and user all match an
-                // existing server.
-                if(d.Servers.Any(s=>s.Name==server.Name||(s.Host==server.Host&&s.Port==server.Port&&s.User==server.User)))continue;
+                // Skips hosts whose name matches, ignoring case, or whose host, port and user all
+                // match an existing server.
+                if(d.Servers.Any(s=>s.Name.Equals(server.Name,StringComparison.OrdinalIgnoreCase)||(s.Host==server.Host&&s.Port==server.Port&&s.User==server.User)))continue;
                 d.Servers.Add(server);
                 count++;
             }

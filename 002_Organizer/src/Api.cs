@@ -775,10 +775,10 @@ public sealed class Api
             foreach (var s in parsed)
             {
                 Validation.Target(s);
-                // Name comparison here is case-sensitive, unlike save-server. A server with the
-                // same host, port and user also counts as present. Entries added earlier in this
-                // loop count as present for later ones.
-                if (d.Servers.Any(x => x.Name == s.Name || (x.Host == s.Host && x.Port == s.Port && x.User == s.User))) continue;
+                // Names compare ignoring case, as in save-server. A server with the same host,
+                // port and user also counts as present. Entries added earlier in this loop count as
+                // present for later ones.
+                if (d.Servers.Any(x => x.Name.Equals(s.Name, StringComparison.OrdinalIgnoreCase) || (x.Host == s.Host && x.Port == s.Port && x.User == s.User))) continue;
                 d.Servers.Add(s); count++;
             }
             return new { added = count };

@@ -145,8 +145,10 @@ public static class Protocol
       using var requests=new BoundedLineReader(Console.In,100000);
       while(await requests.Read(CancellationToken.None)is{} raw)
       {
+        // A line that is not JSON gets a JSON-RPC parse error with id null, and the loop goes on.
+        JsonDocument parsed;try{parsed=JsonDocument.Parse(raw);}catch(JsonException ex){await Console.Out.WriteLineAsync(Json.Write(new{jsonrpc="2.0",id=(object?)null,error=new{code=-32700,message=ex.Message}}));continue;}
         // A request without "id" gets no reply, like a JSON-RPC notification.
-        using var doc=JsonDocument.Parse(raw);var req=doc.RootElement;if(!req.TryGetProperty("id",out var id))continue;
+        using var doc=parsed;var req=doc.RootElement;if(req.ValueKind!=JsonValueKind.Object||!req.TryGetProperty("id",out var id))continue;
         try
         {
           // Each request opens its own pipe. The 3-minute token covers the 3-second connect and

@@ -58,10 +58,21 @@ try
     {
         var line = await requests.Read(CancellationToken.None);
         if (line is null) break;
-        using var requestDocument = JsonDocument.Parse(line);
-        // Clone lets the element outlive the document, which is disposed at the end of this
-        // iteration while the task still reads it.
-        var root = requestDocument.RootElement.Clone();
+        JsonElement root;
+        try
+        {
+            using var requestDocument = JsonDocument.Parse(line);
+            // Clone lets the element outlive the document, which is disposed at the end of this
+            // block while the task still reads it.
+            root = requestDocument.RootElement.Clone();
+            if (root.ValueKind != JsonValueKind.Object) throw new JsonException();
+        }
+        catch (JsonException)
+        {
+            // A line that is not a JSON object is answered with id null; later requests go on.
+            await Console.Out.WriteLineAsync(Json.Write(new { id = (object?)null, ok = false, error = "Ungültige Anfrage." }));
+            continue;
+        }
         var method = Api.S(root, "method");
         // && binds tighter than ||: team methods other than team-select are always ordered, and in
         // a shared workspace everything outside the listed interactive methods is too.
@@ -79,7 +90,7 @@ try
                 // With six background requests running, new ones are refused, but approvals are
                 // exempt so a waiting request can still be approved.
                 await Console.Out.WriteLineAsync(Json.Write(
-                    new { id = root.GetProperty("id"), ok = false, error = "Zu viele laufende Netzwerkvorgänge." }));
+                    new { id = root.TryGetProperty("id", out var busyId) ? busyId : (JsonElement?)null, ok = false, error = "Zu viele laufende Netzwerkvorgänge." }));
                 continue;
             }
             var job = Guid.NewGuid();

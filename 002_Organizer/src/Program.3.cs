@@ -103,10 +103,21 @@ try
     Task ordered = Task.CompletedTask;
     while (await requests.Read(CancellationToken.None) is string line)
     {
-        using JsonDocument request = JsonDocument.Parse(line);
-        // The clone outlives the disposal of `request` at the end of the iteration, which matters
-        // because background jobs still read `root` afterwards.
-        JsonElement root = request.RootElement.Clone();
+        JsonElement root;
+        try
+        {
+            using JsonDocument request = JsonDocument.Parse(line);
+            // The clone outlives the disposal of `request` at the end of this block, which matters
+            // because background jobs still read `root` afterwards.
+            root = request.RootElement.Clone();
+            if (root.ValueKind != JsonValueKind.Object) throw new JsonException();
+        }
+        catch (JsonException)
+        {
+            // A line that is not a JSON object is answered with id null; later requests go on.
+            await Console.Out.WriteLineAsync(Organizer.Json.Write(new { id = (object?)null, ok = false, error = "Ungültige Anfrage." }));
+            continue;
+        }
         string? method = Organizer.Api.S(root, "method", "");
         bool orderedRequest = method?.StartsWith("team-", StringComparison.Ordinal) == true && method != "team-select"
             || workspace.Shared && method is not ("status" or "ssh-io" or "vnc-io" or "revoke" or "snapshot" or "activity" or "lock" or "ssh-resize" or "remote-close" or "approve" or "team-select");
@@ -117,7 +128,7 @@ try
             // the limit so a pending user decision can always be answered.
             if (operations.Count >= 6 && !userAction)
             {
-                await Console.Out.WriteLineAsync(Organizer.Json.Write(new { id = root.GetProperty("id"), ok = false, error = "Zu viele laufende Netzwerkvorgänge." }));
+                await Console.Out.WriteLineAsync(Organizer.Json.Write(new { id = root.TryGetProperty("id", out var busyId) ? busyId : (JsonElement?)null, ok = false, error = "Zu viele laufende Netzwerkvorgänge." }));
                 continue;
             }
             Guid job = Guid.NewGuid();

@@ -69,6 +69,9 @@ static class ServerPackageImport
     var keyMap = ImportKeys(local, package, keys);
     var replacedIds = mode == "replace";
     var serverMap = new Dictionary<string, string>();
+    // A server skipped for its local match stands in for that match, so a gateway naming it stays
+    // resolved.
+    if (mode == "skip") foreach (var match in matches.Where(m => m.Existing is not null)) serverMap.Add(match.Source.Id, match.Existing!.Id);
     var attachmentMap = new Dictionary<string, string>();
     var replacedAttachments = new HashSet<string>();
     var credentialsByServer = package.Credentials.ToLookup(c => c.ServerId);
@@ -132,7 +135,7 @@ static class ServerPackageImport
       replacedAttachments.ExceptWith(local.Servers.SelectMany(s => s.Notes).SelectMany(n => n.Attachments).Select(f => f.Id));
       foreach (var id in replacedAttachments) local.Attachments.Remove(id);
     }
-    return new Result(selections.Length, replaced, matches.Length - selections.Length);
+    return new Result(selections.Length - replaced, replaced, matches.Length - selections.Length);
   }
 
   static string CopyName(string name, HashSet<string> used)

@@ -17,6 +17,7 @@ sealed class McpProcess : IDisposable
     }
 
     public void Send(string method, object? parameters = null) => process.StandardInput.WriteLine(Json.Write(new { jsonrpc = "2.0", id = ++next, method, @params = parameters ?? new { } }));
+    public void Line(string text) => process.StandardInput.WriteLine(text);
     public JsonElement Read() => JsonDocument.Parse(process.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(60)).Result!).RootElement;
     public JsonElement Call(string method, object? parameters = null) { Send(method, parameters); return Read(); }
     public JsonElement Tool(string name, object? arguments = null) => Call("tools/call", new { name, arguments = arguments ?? new { } });
@@ -67,6 +68,9 @@ public class McpTests(Peers peers)
         var grant = backend.Call("grant", new { serverId = server, label = "assistant", scopes = new[] { "diagnostics", "git", "write" } });
         Assert.Equal(["server_context", "diagnostics", "git_status", "request_change"], backend.Call("mcp-test", new { id = grant.GetProperty("id").GetString() }).GetProperty("tools").EnumerateArray().Select(t => t.GetString()));
         using var client = new McpProcess(grant);
+        // A line that is not JSON gets a parse error, and the client goes on.
+        client.Line("not json");
+        Assert.Equal(-32700, client.Read().GetProperty("error").GetProperty("code").GetInt32());
         Assert.Equal("IT-Organizer Pro", client.Call("initialize").GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString());
         Assert.Equal(4, client.Call("tools/list").GetProperty("result").GetProperty("tools").GetArrayLength());
         Assert.Contains("\"name\":\"local\"", McpProcess.Text(client.Tool("server_context")));

@@ -13,6 +13,8 @@ public class VaultTests
         {
             Assert.False(backend.Call("status").GetProperty("workspace").GetProperty("exists").GetBoolean());
             backend.Call("unlock", new { password = Backend.Password, create = true });
+            // A line that is not JSON is answered with an error, and the next request still is.
+            backend.Process.StandardInput.WriteLine("not json");
             var id = backend.Call("save-server", new { server = new { name = "web1", host = "127.0.0.1", user = "root" } }).GetString();
             backend.Call("activity");
             Assert.Equal(id, backend.Call("snapshot").GetProperty("servers")[0].GetProperty("id").GetString());
@@ -204,13 +206,26 @@ public class VaultTests
         Assert.Equal(1, (await Import("copy")).GetProperty("added").GetInt32());
         Assert.Contains("web1 (2)", (await target.Call("snapshot")).GetProperty("servers").EnumerateArray().Select(s => s.GetProperty("name").GetString()));
         Assert.Contains("bestätigen", await target.Fails("apply-import", new { id = (await target.Call("preview-import", new { path = source.File("web1.itpkg"), password = "package passphrase" })).GetProperty("id").GetString(), mode = "replace" }));
-        Assert.Equal(1, (await Import("replace", new { confirmed = true, credentialMode = "keep" })).GetProperty("replaced").GetInt32());
+        var replaced = await Import("replace", new { confirmed = true, credentialMode = "keep" });
+        Assert.Equal((1, 0), (replaced.GetProperty("replaced").GetInt32(), replaced.GetProperty("added").GetInt32()));
         var snapshot = await target.Call("snapshot");
         Assert.Equal("127.0.0.1", (await target.Server(local)).GetProperty("host").GetString());
         Assert.Equal(["local pw", "pw"], snapshot.GetProperty("credentials").EnumerateArray().Where(c => c.GetProperty("serverId").GetString() == local).Select(c => c.GetProperty("name").GetString()).Order());
         await Import("replace", new { confirmed = true, credentialMode = "replace" });
         Assert.Equal(["pw"], (await target.Call("snapshot")).GetProperty("credentials").EnumerateArray().Where(c => c.GetProperty("serverId").GetString() == local).Select(c => c.GetProperty("name").GetString()));
         Assert.Contains("Importoption", await target.Fails("apply-import", new { id = (await target.Call("preview-import", new { path = source.File("web1.itpkg"), password = "package passphrase" })).GetProperty("id").GetString(), mode = "merge" }));
+
+        // Skip keeps a desktop's gateway that was skipped for its local match pointing at that match.
+        var gateway = await source.AddServer("gw");
+        var desk = await source.AddServer("desk");
+        var vnc = (await source.Call("save-credential", new { credential = new { name = "vnc", serverId = desk, secret = "vncpass1" } })).GetString();
+        await source.Call("save-vnc-profile", new { id = desk, profile = new { transport = "ssh", host = "127.0.0.1", port = 5901, gatewayId = gateway, credentialId = vnc } });
+        await source.Call("backup", new { path = source.File("all.itbackup"), password = "backup passphrase" });
+        var localGateway = await target.AddServer("gw");
+        var all = await target.Call("preview-import", new { path = source.File("all.itbackup"), password = "backup passphrase" });
+        Assert.Equal(1, (await target.Call("apply-import", new { id = all.GetProperty("id").GetString(), mode = "skip" })).GetProperty("added").GetInt32());
+        var imported = (await target.Call("snapshot")).GetProperty("servers").EnumerateArray().Single(s => s.GetProperty("name").GetString() == "desk");
+        Assert.Equal(localGateway, imported.GetProperty("vnc").GetProperty("gatewayId").GetString());
     }
 
     [Fact]
