@@ -245,7 +245,7 @@ public sealed class Api
                 else { var repository = s.Repositories.Single(r => r.Id == repositoryId); if (!remove || repository.KeyId == key.Id) repository.KeyId = remove ? "" : key.Id; }
                 Broker.RevokeServer(s.Id); History(s, remove ? "Schlüsselzuordnung gelöst" : "SSH-Schlüssel zugeordnet: " + key.Name); return true;
             });
-            case "generate-key": var kp = Keys.Generate(S(a,"name")); return SaveKey(kp.Item1, kp.Item2, S(a,"serverId"));
+            case "generate-key": var kp = Keys.Generate(S(a,"name")); return SaveKey(kp.Key, kp.Material, S(a,"serverId"));
             case "import-key":
             {
                 var path = S(a, "path"); CryptoStore.SafePath(path); var info = new FileInfo(path); if (info.Length is <= 0 or > 1_000_000) throw new InvalidDataException("Schlüsseldatei ist zu groß."); var text = File.ReadAllText(path);

@@ -40,15 +40,15 @@ public sealed class RemoteSessions : IDisposable{
     // An existing session on the same server and generation is returned as is; columns and rows
     // are then not applied.
     Api.ValidId(id);Size(columns,rows);if(ssh?.IsConnected==true&&sshTarget?.Id==id&&sshGeneration==workspace.Generation)return new{ok=true,serverId=id,sessionId=sshSession};
-    var state=workspace.Read(d=>(Json.Clone(d),workspace.Generation));
-    var server=state.Item1.Servers.SingleOrDefault(s=>s.Id==id)?? throw new InvalidOperationException("Enter an existing SSH server.");
+    var state=workspace.Read(d=>(Data:Json.Clone(d),Generation:workspace.Generation));
+    var server=state.Data.Servers.SingleOrDefault(s=>s.Id==id)?? throw new InvalidOperationException("Enter an existing SSH server.");
     // When stop was already cancelled, the catch leaves the current session alone, because closing
     // could tear down a newer attempt's state.
-    var (stop,attempt)=Begin("ssh");PrivateKeyFile? opened=null;SshClient? connecting=null;try{await Net.ReadyAsync();var (client,privateKey)=Client(state.Item1,server);opened=privateKey;connecting=client;using var open=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var reg=stop.Token.Register(()=>open.Cancel());await client.ConnectAsync(open.Token);var stream=client.CreateShellStream("xterm-256color",(uint)columns,(uint)rows,0,0,65536);
+    var (stop,attempt)=Begin("ssh");PrivateKeyFile? opened=null;SshClient? connecting=null;try{await Net.ReadyAsync();var (client,privateKey)=Client(state.Data,server);opened=privateKey;connecting=client;using var open=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var reg=stop.Token.Register(()=>open.Cancel());await client.ConnectAsync(open.Token);var stream=client.CreateShellStream("xterm-256color",(uint)columns,(uint)rows,0,0,65536);
       // The commit re-checks under the workspace write lock and gate, because the data was cloned
       // before the awaits. It fails if the generation changed, a newer attempt started, or the
       // server or key changed.
-      return workspace.Write((WorkspaceData d)=>{lock(gate){stop.Token.ThrowIfCancellationRequested();if(workspace.Generation!=state.Item2||attempt!=sshAttempt)throw new InvalidOperationException("APP_LOCKED");if(!SameTarget(d,server))throw new InvalidOperationException("Serverzugang wurde geändert. Erneut verbinden.");shell?.Dispose();ssh?.Dispose();ssh=client;shell=stream;sshTarget=server;sshGeneration=state.Item2;sshSession=Guid.NewGuid().ToString("N");return new{ok=true,serverId=id,sessionId=sshSession};}});
+      return workspace.Write((WorkspaceData d)=>{lock(gate){stop.Token.ThrowIfCancellationRequested();if(workspace.Generation!=state.Generation||attempt!=sshAttempt)throw new InvalidOperationException("APP_LOCKED");if(!SameTarget(d,server))throw new InvalidOperationException("Serverzugang wurde geändert. Erneut verbinden.");shell?.Dispose();ssh?.Dispose();ssh=client;shell=stream;sshTarget=server;sshGeneration=state.Generation;sshSession=Guid.NewGuid().ToString("N");return new{ok=true,serverId=id,sessionId=sshSession};}});
     // A failed or rejected attempt disposes its own client, which also ends its shell.
     }catch{connecting?.Dispose();if(!stop.IsCancellationRequested)Close("ssh");throw;}finally{opened?.Dispose();End("ssh",stop);}
   }
@@ -81,21 +81,21 @@ public sealed class RemoteSessions : IDisposable{
     }
   });
   public async Task<object>OpenVnc(JsonElement a){
-    var state=workspace.Read(d=>(Json.Clone(d),workspace.Generation));
-    var id=Api.S(a,"id","");var server=state.Item1.Servers.SingleOrDefault(s=>s.Id==id)??throw new InvalidOperationException("Enter an existing VNC server.");var profile=server.Vnc??throw new InvalidOperationException("Save the VNC connection profile first.");
-    if(profile.TlsAcknowledged){lock(gate)if(workspace.Generation==state.Item2&&vnc?.IsConnected==true&&vncTarget?.Id==server.Id&&vncGeneration==workspace.Generation)return new{ok=true,serverId=server.Id,sessionId=vncSession,transport=profile.Transport};}
-    var credential=state.Item1.Credentials.SingleOrDefault(c=>c.Id==profile.CredentialId&&c.ServerId==server.Id&&c.Kind=="password")??throw new InvalidOperationException("Enter an existing VNC password.");if(!state.Item1.Secrets.TryGetValue(credential.Id,out var secret))throw new InvalidOperationException("Enter the VNC password again.");
+    var state=workspace.Read(d=>(Data:Json.Clone(d),Generation:workspace.Generation));
+    var id=Api.S(a,"id","");var server=state.Data.Servers.SingleOrDefault(s=>s.Id==id)??throw new InvalidOperationException("Enter an existing VNC server.");var profile=server.Vnc??throw new InvalidOperationException("Save the VNC connection profile first.");
+    if(profile.TlsAcknowledged){lock(gate)if(workspace.Generation==state.Generation&&vnc?.IsConnected==true&&vncTarget?.Id==server.Id&&vncGeneration==workspace.Generation)return new{ok=true,serverId=server.Id,sessionId=vncSession,transport=profile.Transport};}
+    var credential=state.Data.Credentials.SingleOrDefault(c=>c.Id==profile.CredentialId&&c.ServerId==server.Id&&c.Kind=="password")??throw new InvalidOperationException("Enter an existing VNC password.");if(!state.Data.Secrets.TryGetValue(credential.Id,out var secret))throw new InvalidOperationException("Enter the VNC password again.");
     var (stop,attempt)=Begin("vnc");PrivateKeyFile? gatewayKey=null;SshClient? sshTunnel=null;ForwardedPortLocal? port=null;VncSession? connection=null;
     try{await Net.ReadyAsync();var host=server.Host;var portNumber=server.Port;Server? gateway=null;
       // Port 0 lets the OS pick a free local port, and VNC then connects to that port. The tunnel
       // targets the profile's host and port. Both branches refuse unless TlsAcknowledged is set.
-      if(profile.GatewayId.Length>0){if(!profile.TlsAcknowledged)throw new InvalidOperationException("An unencrypted VNC password cannot use an SSH gateway.");gateway=state.Item1.Servers.SingleOrDefault(s=>s.Id==profile.GatewayId)??throw new InvalidOperationException("Enter an existing SSH gateway.");var key=Client(state.Item1,gateway);gatewayKey=key.Key;sshTunnel=key.Client;using var tunnelTimeout=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var stopTunnel=stop.Token.Register(()=>tunnelTimeout.Cancel());await sshTunnel.ConnectAsync(tunnelTimeout.Token);port=new ForwardedPortLocal("127.0.0.1",0,profile.Host,profile.Port);sshTunnel.AddForwardedPort(port);await Task.Run(()=>port.Start(),stop.Token);host=port.BoundHost;portNumber=(int)port.BoundPort;}
+      if(profile.GatewayId.Length>0){if(!profile.TlsAcknowledged)throw new InvalidOperationException("An unencrypted VNC password cannot use an SSH gateway.");gateway=state.Data.Servers.SingleOrDefault(s=>s.Id==profile.GatewayId)??throw new InvalidOperationException("Enter an existing SSH gateway.");var key=Client(state.Data,gateway);gatewayKey=key.Key;sshTunnel=key.Client;using var tunnelTimeout=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var stopTunnel=stop.Token.Register(()=>tunnelTimeout.Cancel());await sshTunnel.ConnectAsync(tunnelTimeout.Token);port=new ForwardedPortLocal("127.0.0.1",0,profile.Host,profile.Port);sshTunnel.AddForwardedPort(port);await Task.Run(()=>port.Start(),stop.Token);host=port.BoundHost;portNumber=(int)port.BoundPort;}
       else if(!profile.TlsAcknowledged)throw new InvalidOperationException("Use an SSH gateway before sending a VNC password unencrypted.");
       connection=new();using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(15));using var stopConnection=stop.Token.Register(()=>timeout.Cancel());await connection.Connect(host,portNumber,secret.Secret).WaitAsync(timeout.Token);
       // Profiles are compared by their serialized JSON.
-      return workspace.Write((WorkspaceData d)=>{lock(gate){stop.Token.ThrowIfCancellationRequested();if(workspace.Generation!=state.Item2||attempt!=vncAttempt)throw new InvalidOperationException("APP_LOCKED");var current=d.Servers.SingleOrDefault(s=>s.Id==server.Id&&!s.Archived);if(current is null||Json.Write(current.Vnc)!=Json.Write(server.Vnc)||current.Host!=server.Host||(gateway is not null&&!SameTarget(d,gateway)))throw new InvalidOperationException("Verbindungsprofil wurde geändert. Erneut verbinden.");
+      return workspace.Write((WorkspaceData d)=>{lock(gate){stop.Token.ThrowIfCancellationRequested();if(workspace.Generation!=state.Generation||attempt!=vncAttempt)throw new InvalidOperationException("APP_LOCKED");var current=d.Servers.SingleOrDefault(s=>s.Id==server.Id&&!s.Archived);if(current is null||Json.Write(current.Vnc)!=Json.Write(server.Vnc)||current.Host!=server.Host||(gateway is not null&&!SameTarget(d,gateway)))throw new InvalidOperationException("Verbindungsprofil wurde geändert. Erneut verbinden.");
       // The previous VNC session is disposed before being replaced.
-      CloseVnc();vnc=connection;tunnel=sshTunnel;forward=port;gatewayTarget=gateway;vncTarget=server;vncGeneration=state.Item2;vncSession=Guid.NewGuid().ToString("N");return new{ok=true,serverId=server.Id,sessionId=vncSession,transport=profile.Transport};}});
+      CloseVnc();vnc=connection;tunnel=sshTunnel;forward=port;gatewayTarget=gateway;vncTarget=server;vncGeneration=state.Generation;vncSession=Guid.NewGuid().ToString("N");return new{ok=true,serverId=server.Id,sessionId=vncSession,transport=profile.Transport};}});
     }catch{connection?.Dispose();port?.Dispose();sshTunnel?.Dispose();if(!stop.IsCancellationRequested)Close("vnc");throw;}finally{gatewayKey?.Dispose();End("vnc",stop);}
   }
   public object VncIo(JsonElement a)=>workspace.Read(d=>{

@@ -29,13 +29,13 @@ public static class LegacyImport{
  }
  public static WorkspaceData ConvertArchive(JsonElement archive){
   // Either backup format is accepted, but only at version 1.
-  if((string)Api.S(archive,"format","")!="it-organizer-complete-backup"&&(string)Api.S(archive,"format","")!="it-organizer-server-package"||archive.GetProperty("version").GetInt32()!=1)throw new InvalidDataException("Keine unterstützte Altsicherung.");
+  if(Api.S(archive,"format","")!="it-organizer-complete-backup"&&Api.S(archive,"format","")!="it-organizer-server-package"||archive.GetProperty("version").GetInt32()!=1)throw new InvalidDataException("Keine unterstützte Altsicherung.");
   var catalog=archive.GetProperty("catalog");
   if(catalog.GetProperty("version").GetInt32()!=1)throw new InvalidDataException("Unbekannte Katalogversion.");
   var data=new WorkspaceData{Servers=Api.D<List<Server>>(catalog,"servers"),Keys=Api.D<List<KeyRecord>>(catalog,"keys")};
   if(catalog.TryGetProperty("templates",out var templates))data.Templates=Json.Read<List<Server>>(templates.GetRawText());
   if(archive.TryGetProperty("vault",out var vault)&&vault.ValueKind==JsonValueKind.Object)foreach(var entry in vault.GetProperty("entries").EnumerateArray()){
-   var id=(string)Api.S(entry,"id","");var material=(string)Api.S(entry,"private_key","");
+   var id=Api.S(entry,"id","");var material=Api.S(entry,"private_key","");
    // Single throws unless exactly one catalog key has this id.
    var generated=Keys.Parse(material,"","");var record=data.Keys.Single(k=>k.Id==id);
    // The fingerprint derived from the stored private key must match the catalog entry, so material
@@ -48,15 +48,15 @@ public static class LegacyImport{
    var bytes=property.Value.GetProperty("bytes").EnumerateArray().Select(b=>b.GetByte()).ToArray();
    // The declared size must equal the actual byte count.
    if(property.Value.GetProperty("size").GetInt64()!=bytes.Length)throw new InvalidDataException("Altsicherung: Anhanggröße stimmt nicht.");
-   data.Attachments.Add(property.Name,new Attachment((string)Api.S(property.Value,"name",""),bytes));
+   data.Attachments.Add(property.Name,new Attachment(Api.S(property.Value,"name",""),bytes));
   }
   if(archive.TryGetProperty("host_pins",out var pins)&&pins.ValueKind==JsonValueKind.Array)foreach(var pin in pins.EnumerateArray()){
-   var key=pin.GetProperty("key");var fingerprint=(string)Api.S(key,"fingerprint","");
+   var key=pin.GetProperty("key");var fingerprint=Api.S(key,"fingerprint","");
    // The stored fingerprint is recomputed from the public key before the pin is accepted.
-   if(Keys.Public((string)Api.S(key,"public_key",""),"").Fingerprint!=fingerprint)throw new InvalidDataException("Altsicherung: Hostschlüssel stimmt nicht.");
-   data.HostPins.Add(new HostPin((string)Api.S(pin,"host",""),pin.GetProperty("port").GetInt32(),fingerprint,pin.GetProperty("confirmed_at").GetInt64()));
+   if(Keys.Public(Api.S(key,"public_key",""),"").Fingerprint!=fingerprint)throw new InvalidDataException("Altsicherung: Hostschlüssel stimmt nicht.");
+   data.HostPins.Add(new HostPin(Api.S(pin,"host",""),pin.GetProperty("port").GetInt32(),fingerprint,pin.GetProperty("confirmed_at").GetInt64()));
   }
-  if(archive.TryGetProperty("audit",out var log)&&log.ValueKind==JsonValueKind.Array)foreach(var e in log.EnumerateArray())data.Audit.Add(new AuditEntry(e.GetProperty("time").GetInt64(),(string)Api.S(e,"serverId",""),(string)Api.S(e,"client",""),(string)Api.S(e,"action",""),(string)Api.S(e,"result",""),(string)Api.S(e,"commandHash","")));
+  if(archive.TryGetProperty("audit",out var log)&&log.ValueKind==JsonValueKind.Array)foreach(var e in log.EnumerateArray())data.Audit.Add(new AuditEntry(e.GetProperty("time").GetInt64(),Api.S(e,"serverId",""),Api.S(e,"client",""),Api.S(e,"action",""),Api.S(e,"result",""),Api.S(e,"commandHash","")));
   if(archive.TryGetProperty("security",out var security)&&security.ValueKind==JsonValueKind.Object&&security.TryGetProperty("idleMinutes",out var idle))data.Settings.IdleMinutes=idle.GetInt32();
   // Checks run on the fully assembled result, so a partial import is never returned.
   Validation.Check(data);return data;}

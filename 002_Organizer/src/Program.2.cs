@@ -53,7 +53,7 @@ try
     var writerGate = new SemaphoreSlim(1);
     var operations = new ConcurrentDictionary<Guid, Task>();
     Task ordered = Task.CompletedTask;
-    using var requests = new BoundedLineReader(Console.In, 56000000);
+    using var requests = new BoundedLineReader(Console.In, Protocol.NativeFrameLimit);
     while (true)
     {
         var line = await requests.Read(CancellationToken.None);

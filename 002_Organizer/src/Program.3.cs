@@ -99,7 +99,7 @@ try
     // Sperren/Wechsel kann ein alter Vorgang keine Ergebnisse mehr ausgeben.
     var operations = new ConcurrentDictionary<Guid, Task>();
 
-    using var requests = new Organizer.BoundedLineReader(Console.In, 56_000_000);
+    using var requests = new Organizer.BoundedLineReader(Console.In, Organizer.Protocol.NativeFrameLimit);
     Task ordered = Task.CompletedTask;
     while (await requests.Read(CancellationToken.None) is string line)
     {

@@ -288,8 +288,8 @@ internal sealed class WindowsUpdatePackage : IDisposable
             CryptoStore.SafePath(target);
             if (Directory.Exists(target)) throw new IOException("Ein Verzeichnis belegt die Paketdatei " + member + ".");
             // The entry index pairs new-N with old-N inside the stage.
-            var version_key = files.Count.ToString(CultureInfo.InvariantCulture);
-            var temporary = Path.Combine(stage, "new-" + version_key);
+            var index = files.Count.ToString(CultureInfo.InvariantCulture);
+            var temporary = Path.Combine(stage, "new-" + index);
             using var source = entry.Open();
             using var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
             var buffer = new byte[81920]; var remaining = entry.Length;
@@ -315,7 +315,7 @@ internal sealed class WindowsUpdatePackage : IDisposable
                     Api.S(meta.RootElement, "platform", "") != "windows-x64")
                     throw new InvalidDataException("Die Paketinformationen passen nicht zur erwarteten Ausgabe.");
             }
-            files.Add((temporary, target, Path.Combine(stage, "old-" + version_key), digest));
+            files.Add((temporary, target, Path.Combine(stage, "old-" + index), digest));
         }
     }
 

@@ -98,9 +98,9 @@ public sealed class RemoteSessions : IDisposable
         {
             // The data is cloned together with its generation so the slow connect can run outside
             // the read and be checked against it afterwards.
-            var state = workspace.Read(d => (Json.Clone(d), workspace.Generation));
-            var server = state.Item1.Servers.Single(s => s.Id == id);
-            var (client, key) = Client(state.Item1, server);
+            var state = workspace.Read(d => (Data: Json.Clone(d), Generation: workspace.Generation));
+            var server = state.Data.Servers.Single(s => s.Id == id);
+            var (client, key) = Client(state.Data, server);
             using var disposeKey = key;
             try
             {
@@ -116,14 +116,14 @@ public sealed class RemoteSessions : IDisposable
                         // The connect ran outside the workspace read, so the app may have been
                         // locked or a newer attempt started in the meantime. Either one rejects
                         // this result.
-                        if (workspace.Generation != state.Item2 || attempt != sshAttempt) throw new InvalidOperationException("APP_LOCKED");
+                        if (workspace.Generation != state.Generation || attempt != sshAttempt) throw new InvalidOperationException("APP_LOCKED");
                         if (!SameTarget(d, server)) throw new InvalidOperationException("Serverzugang wurde geändert. Erneut verbinden.");
                         shell?.Dispose();
                         ssh?.Dispose();
                         ssh = client;
-                        shell = opened; sshTarget = server; sshGeneration = state.Item2;
+                        shell = opened; sshTarget = server; sshGeneration = state.Generation;
                         sshSession = Guid.NewGuid().ToString("N");
-                        return (object)new { connected = true, serverId = id, sessionId = sshSession };
+                        return new { connected = true, serverId = id, sessionId = sshSession };
                     }
                 });
             }
@@ -155,7 +155,7 @@ public sealed class RemoteSessions : IDisposable
             RequireSsh(d);
             var columns = a.GetProperty("columns").GetInt32(); var rows = a.GetProperty("rows").GetInt32(); Size(columns, rows);
             // false means there is no writable shell; it is not an error.
-            if (shell?.CanWrite != true) return (object)false;
+            if (shell?.CanWrite != true) return false;
             try { shell.ChangeWindowSize((uint)columns, (uint)rows, 0, 0); return true; }
             catch (ObjectDisposedException) { return false; }
         }
@@ -196,7 +196,7 @@ public sealed class RemoteSessions : IDisposable
             var result = new { connected = alive, output = Encoding.UTF8.GetString(bytes, 0, count), outputBase64 = Convert.ToBase64String(bytes, 0, count), serverId = sshTarget?.Id ?? "", sessionId = sshSession };
             // The result is built before closing so it still carries the session id being closed.
             if (!alive) Close("ssh");
-            return (object)result;
+            return result;
         }
     });
 
@@ -205,9 +205,9 @@ public sealed class RemoteSessions : IDisposable
         var (stop, attempt) = Begin("vnc");
         try
         {
-            var state = workspace.Read(d => (Json.Clone(d), workspace.Generation));
-            var server = state.Item1.Servers.Single(s => s.Id == S(a, "id")); var profile = Json.Clone(server.Vnc); Validation.Vnc(profile);
-            var password = state.Item1.Credentials.Single(c => c.Id == profile.CredentialId && c.ServerId == server.Id && c.Kind == "password").Secret;
+            var state = workspace.Read(d => (Data: Json.Clone(d), Generation: workspace.Generation));
+            var server = state.Data.Servers.Single(s => s.Id == S(a, "id")); var profile = Json.Clone(server.Vnc); Validation.Vnc(profile);
+            var password = state.Data.Credentials.Single(c => c.Id == profile.CredentialId && c.ServerId == server.Id && c.Kind == "password").Secret;
             Server? gateway = null; SshClient? sshTunnel = null; ForwardedPortLocal? port = null; VncSession? connection = null;
             try
             {
@@ -215,8 +215,8 @@ public sealed class RemoteSessions : IDisposable
                 using var registerConnection = stop.Token.Register(connection.Dispose);
                 if (profile.Transport == "ssh")
                 {
-                    gateway = state.Item1.Servers.Single(s => s.Id == (profile.GatewayId.Length == 0 ? server.Id : profile.GatewayId));
-                    var (tunnelClient, key) = Client(state.Item1, gateway);
+                    gateway = state.Data.Servers.Single(s => s.Id == (profile.GatewayId.Length == 0 ? server.Id : profile.GatewayId));
+                    var (tunnelClient, key) = Client(state.Data, gateway);
                     sshTunnel = tunnelClient;
                     using var disposeKey = key;
                     using var registerTunnel = stop.Token.Register(sshTunnel.Disconnect);
@@ -236,15 +236,15 @@ public sealed class RemoteSessions : IDisposable
                     lock (gate)
                     {
                         stop.Token.ThrowIfCancellationRequested();
-                        if (workspace.Generation != state.Item2 || attempt != vncAttempt) throw new InvalidOperationException("APP_LOCKED");
+                        if (workspace.Generation != state.Generation || attempt != vncAttempt) throw new InvalidOperationException("APP_LOCKED");
                         var currentServer = current.Servers.SingleOrDefault(s => s.Id == server.Id && !s.Archived);
                         // The profile is compared in serialized form, so a change to any of its
                         // fields counts.
                         if (currentServer == null || Json.Write(currentServer.Vnc) != Json.Write(server.Vnc) || currentServer.Host != server.Host || (gateway != null && !SameTarget(current, gateway))) throw new InvalidOperationException("Verbindungsprofil wurde geändert. Erneut verbinden.");
                         CloseVnc();
-                        vnc = connection; tunnel = sshTunnel; forward = port; gatewayTarget = gateway; vncTarget = server; vncGeneration = state.Item2;
+                        vnc = connection; tunnel = sshTunnel; forward = port; gatewayTarget = gateway; vncTarget = server; vncGeneration = state.Generation;
                         vncSession = Guid.NewGuid().ToString("N");
-                        return (object)new { connected = true, serverId = server.Id, sessionId = vncSession, transport = profile.Transport };
+                        return new { connected = true, serverId = server.Id, sessionId = vncSession, transport = profile.Transport };
                     }
                 });
             }
@@ -286,7 +286,7 @@ public sealed class RemoteSessions : IDisposable
         lock (gate)
         {
             Session(a, vncSession);
-            if (vnc == null) return (object)new { connected = false, serverId = vncTarget?.Id ?? "", sessionId = vncSession };
+            if (vnc == null) return new { connected = false, serverId = vncTarget?.Id ?? "", sessionId = vncSession };
             if (vncGeneration != workspace.Generation || !d.Servers.Any(s => s.Id == vncTarget!.Id && !s.Archived)
                 || (gatewayTarget != null && (!SameTarget(d, gatewayTarget) || tunnel?.IsConnected != true)))
             {

@@ -21,7 +21,7 @@ static class ServerPackageImport
   {
     var existingCredentials = local.Credentials.ToLookup(c => c.ServerId);
     var incomingCredentials = package.Credentials.ToLookup(c => c.ServerId);
-    var rows = Match(local, package).Where(item => item.Existing is not null).Select(item =>
+    return Match(local, package).Where(item => item.Existing is not null).Select(item =>
     {
       var existing = item.Existing!;
       var localCredentials = existingCredentials[existing.Id].ToArray();
@@ -44,7 +44,6 @@ static class ServerPackageImport
         detachedCredentials = localCredentials.Count(c => c.RepositoryId.Length > 0 && !repositories.Contains(c.RepositoryId))
       };
     }).ToArray();
-    return rows;
   }
 
   internal static Result Apply(WorkspaceData local, WorkspaceData package, string mode, bool keepCredentials)

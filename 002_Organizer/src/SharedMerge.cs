@@ -14,7 +14,7 @@ public static class SharedMerge {
     private static JsonObject Node(WorkspaceData data) => JsonSerializer.SerializeToNode(SharedPayload.From(data), Json.Options)!.AsObject();
     private static Dictionary<string, JsonNode?> Items(JsonNode node) => node switch {
         JsonObject obj => obj.ToDictionary(pair => pair.Key, pair => pair.Value),
-        JsonArray array => array.ToDictionary(n => n!["id"]!.GetValue<string>(), n => (JsonNode?)n),
+        JsonArray array => array.ToDictionary(n => n!["id"]!.GetValue<string>(), n => n),
         _ => throw new InvalidDataException("Unbekannte gemeinsame Sammlung.")
     };
     private static string Title(string collection, string id, params JsonNode?[] nodes) => nodes.Select(n => n?["name"]?.GetValue<string>()).FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? $"{collection} · {id}";
@@ -52,15 +52,15 @@ public static class SharedMerge {
         // Arrays are merged item by item only when every item in all three arrays has an "id"
         // value and no id repeats within an array. Otherwise the whole array is one conflict.
         if (before is JsonArray ba && mine is JsonArray ma && theirs is JsonArray ta && Keyed(ba, ma, ta)) {
-            var before2 = Items(ba); var mine2 = Items(ma); var theirs2 = Items(ta);
+            var beforeItems = Items(ba); var mineItems = Items(ma); var theirsItems = Items(ta);
             var array = new JsonArray();
-            foreach (var key in theirs2.Keys.Concat(mine2.Keys).Concat(before2.Keys).Distinct()) {
+            foreach (var key in theirsItems.Keys.Concat(mineItems.Keys).Concat(beforeItems.Keys).Distinct()) {
                 var description = title;
                 if (collection == "servers" && field is "notes" or "repositories" or "reminders") {
-                    var name = new[] { theirs2.GetValueOrDefault(key), mine2.GetValueOrDefault(key), before2.GetValueOrDefault(key) }.Select(n => (n?["title"] ?? n?["name"])?.GetValue<string>()).FirstOrDefault(s => !string.IsNullOrEmpty(s));
+                    var name = new[] { theirsItems.GetValueOrDefault(key), mineItems.GetValueOrDefault(key), beforeItems.GetValueOrDefault(key) }.Select(n => (n?["title"] ?? n?["name"])?.GetValue<string>()).FirstOrDefault(s => !string.IsNullOrEmpty(s));
                     if (name != null) description += " · " + name;
                 }
-                var value = MergeNode(before2.GetValueOrDefault(key), mine2.GetValueOrDefault(key), theirs2.GetValueOrDefault(key), $"{path}/{Escape(key)}", collection, description, $"{field}[{key}]", conflicts, choices);
+                var value = MergeNode(beforeItems.GetValueOrDefault(key), mineItems.GetValueOrDefault(key), theirsItems.GetValueOrDefault(key), $"{path}/{Escape(key)}", collection, description, $"{field}[{key}]", conflicts, choices);
                 // Deleted items come back as null and are left out of the array.
                 if (value != null) array.Add(value);
             }
@@ -81,12 +81,12 @@ public static class SharedMerge {
         var merged = new JsonObject { ["version"] = 1 };
         var entries = new List<Entry>(); var conflicts = new List<Conflict>();
         foreach (var collection in Collections) {
-            var before2 = Items(b[collection]!); var mine2 = Items(m[collection]!); var theirs2 = Items(t[collection]!);
+            var beforeItems = Items(b[collection]!); var mineItems = Items(m[collection]!); var theirsItems = Items(t[collection]!);
             var array = new JsonArray(); var objectResult = new JsonObject();
             // Shared keys come first, then local-only keys, then keys only in the base, so the
             // merged order follows the shared workspace.
-            foreach (var key in theirs2.Keys.Concat(mine2.Keys).Concat(before2.Keys).Distinct()) {
-                var beforeValue = before2.GetValueOrDefault(key); var mineValue = mine2.GetValueOrDefault(key); var theirsValue = theirs2.GetValueOrDefault(key);
+            foreach (var key in theirsItems.Keys.Concat(mineItems.Keys).Concat(beforeItems.Keys).Distinct()) {
+                var beforeValue = beforeItems.GetValueOrDefault(key); var mineValue = mineItems.GetValueOrDefault(key); var theirsValue = theirsItems.GetValueOrDefault(key);
                 var path = $"/{collection}/{Escape(key)}"; var title = Title(collection, key, theirsValue, mineValue, beforeValue);
                 bool localChanged = !JsonNode.DeepEquals(beforeValue, mineValue), remoteChanged = !JsonNode.DeepEquals(beforeValue, theirsValue);
                 if (localChanged || remoteChanged) entries.Add(new(path, collection, title, localChanged, remoteChanged, Public(collection, beforeValue), Public(collection, mineValue), Public(collection, theirsValue)));

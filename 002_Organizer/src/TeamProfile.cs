@@ -72,13 +72,13 @@ public sealed class SharedPayload
 	public Dictionary<string, KeyMaterial> PrivateKeys { get; set; } = [];
 	public Dictionary<string, Attachment> Attachments { get; set; } = [];
 
-	public static SharedPayload From(WorkspaceData source)=>Json.Clone(new SharedPayload{Servers=source.Servers,Keys=source.Keys,Credentials=source.Credentials,Templates=source.Templates,PrivateKeys=source.PrivateKeys,Attachments=source.Attachments})!;
+	public static SharedPayload From(WorkspaceData source)=>Json.Clone(new SharedPayload{Servers=source.Servers,Keys=source.Keys,Credentials=source.Credentials,Templates=source.Templates,PrivateKeys=source.PrivateKeys,Attachments=source.Attachments});
 	public WorkspaceData ToData()
 	{
 		if(Version!=1)throw new InvalidDataException("Unbekanntes gemeinsames Bestandsformat.");
 		var data=new WorkspaceData{Servers=Servers,Keys=Keys,Credentials=Credentials,Templates=Templates,PrivateKeys=PrivateKeys,Attachments=Attachments};
 		// Validation runs on the payload's own collections before the clone is returned.
-		Validation.Check(data);return Json.Clone(data)!;
+		Validation.Check(data);return Json.Clone(data);
 	}
 }
 
@@ -107,7 +107,7 @@ public sealed class TeamComparisonView
 	/// This is a copy, so callers cannot alter the stored choices.
 	/// </summary>
 	public Dictionary<string,string> Choices()=>new(choices,StringComparer.Ordinal);
-	static string Text(System.Text.Json.Nodes.JsonNode?value)=>value is null?"Nicht vorhanden":value is System.Text.Json.Nodes.JsonValue value2&&value2.TryGetValue<string>(out var text)?text:value.ToJsonString(DisplayJson);
+	static string Text(System.Text.Json.Nodes.JsonNode?value)=>value is null?"Nicht vorhanden":value is System.Text.Json.Nodes.JsonValue jsonValue&&jsonValue.TryGetValue<string>(out var text)?text:value.ToJsonString(DisplayJson);
 	static (System.Text.Json.Nodes.JsonNode?Value,bool Truncated)Preview(System.Text.Json.Nodes.JsonNode?value)
 	{
 		var text=Text(value);

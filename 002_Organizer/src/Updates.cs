@@ -144,7 +144,7 @@ public sealed class Updates {
       var manifest=manifestDocument.RootElement;
       // The catalogue must repeat every field of the offer, including the exact URL, under
       // schemaVersion 1. Any mismatch discards the offer.
-      if(manifest.ValueKind!=JsonValueKind.Object||!manifest.TryGetProperty("schemaVersion",out var schema)||schema.ValueKind!=JsonValueKind.Number||!schema.TryGetInt32(out var schemaValue)||schemaValue!=1||Api.S(manifest,"appId","")!=AppId||Api.S(manifest,"channel","")!=("stable")||Api.S(manifest,"platform","")!=Os||Api.S(manifest,"arch","")!=Arch||Api.S(manifest,"version","")!=version||Api.S(manifest,"url","")!=url)throw new InvalidDataException("Die Katalogdaten stimmen nicht mit dem angebotenen Update-Paket überein.");
+      if(manifest.ValueKind!=JsonValueKind.Object||!manifest.TryGetProperty("schemaVersion",out var schema)||schema.ValueKind!=JsonValueKind.Number||!schema.TryGetInt32(out var schemaValue)||schemaValue!=1||Api.S(manifest,"appId","")!=AppId||Api.S(manifest,"channel","")!="stable"||Api.S(manifest,"platform","")!=Os||Api.S(manifest,"arch","")!=Arch||Api.S(manifest,"version","")!=version||Api.S(manifest,"url","")!=url)throw new InvalidDataException("Die Katalogdaten stimmen nicht mit dem angebotenen Update-Paket überein.");
       // The size must be between 1 byte and 512 MiB (536,870,912). It later serves as the exact
       // expected length and as the download cap.
       var sha=Api.S(manifest,"sha256","");if(sha.Length!=64||!sha.All(char.IsAsciiHexDigit)||!manifest.TryGetProperty("size",out var size)||size.ValueKind!=JsonValueKind.Number||!size.TryGetInt32(out var length)||length<=0||length>536_870_912)throw new InvalidDataException("Größe oder Prüfsumme des Update-Pakets ist ungültig.");

@@ -1264,8 +1264,8 @@ public sealed class Workspace : IDisposable
             Directory.CreateDirectory(settings.BackupDirectory);
             // The first 16 hex digits of the data directory's hash go into the prefix. Workspaces
             // sharing one backup folder then prune only their own files.
-            string generationId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(DirectoryPath))).Substring(0, 16);
-            prefix = profile is null ? "itop-auto-lokal-" + generationId + "-" : $"itop-auto-team-{generationId}-{failureId}-";
+            string directoryId = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(DirectoryPath))).Substring(0, 16);
+            prefix = profile is null ? "itop-auto-lokal-" + directoryId + "-" : $"itop-auto-team-{directoryId}-{failureId}-";
             // A fixed-width timestamp plus a GUID makes ordinal name order match creation order
             // within one prefix.
             path = Path.Combine(settings.BackupDirectory, prefix + DateTime.UtcNow.ToString("yyyyMMdd-HHmmssfffffff") + "-" + Guid.NewGuid().ToString("N") + ".itbackup");
