@@ -1,7 +1,7 @@
 namespace Organizer.Team;
 
-/// <summary>Returned to any member at or above <see cref="TeamRole.Attaching"/>: the encrypted
-/// blob plus the non-secret head/roster/invitation metadata.</summary>
+/// <summary>Returned to any member: the encrypted blob plus the non-secret head/roster/invitation
+/// metadata.</summary>
 public sealed record TeamState(
     Guid Id,
     string Name,
