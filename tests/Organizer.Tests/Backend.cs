@@ -5,7 +5,7 @@ using Organizer;
 namespace Organizer.Tests;
 
 /// <summary>
-/// The backend's classes joined as Program.2.cs joins them, in a data directory of its own.
+/// The backend's classes joined as Program.cs joins them, in a data directory of its own.
 /// </summary>
 public sealed class Backend : IDisposable
 {
