@@ -1,5 +1,5 @@
 // Stand-in for the team service that TeamClient talks to: the real service runs elsewhere and
-// cannot be had here. It keeps its state in memory, uses the messages of 003_OrganizerTeam and
+// cannot be had here. It keeps its state in memory, uses the messages of Organizer.Team.Protocol and
 // TeamJson's rules, answers each success with the strong ETag of the revision in the body and each
 // failure with a TeamError. Start: TeamService --urls http://127.0.0.1:PORT --bootstrap <64 hex>.
 using System.Security.Cryptography;
